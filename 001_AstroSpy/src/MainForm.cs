@@ -35,7 +35,7 @@ namespace AstroSpy
         private readonly float[] _window = FilterBuilder.MakeWindow(WindowType.Hamming, FFTSize);
         private float _fftCompensation;
         private unsafe Complex* _partialIQ;
-        private readonly UnsafeBuffer _partialIQBuffer = UnsafeBuffer.Create(FFTSize, sizeof(Complex));
+        private readonly unsafe UnsafeBuffer _partialIQBuffer = UnsafeBuffer.Create(FFTSize, sizeof(Complex));
         private unsafe float* _power;
         private readonly UnsafeBuffer _powerBuffer = UnsafeBuffer.Create(SpectrumSize, sizeof(float));
         private unsafe float* _partialPower;
