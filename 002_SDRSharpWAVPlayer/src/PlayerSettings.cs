@@ -243,6 +243,7 @@ namespace SDRSharp.WAVPlayer
 			pluginPositionComboBox.Name = "pluginPositionComboBox";
 			pluginPositionComboBox.Size = new Size(102, 21);
 			pluginPositionComboBox.TabIndex = 11;
+			pluginPositionComboBox.SelectedIndexChanged += pluginPositionComboBox_SelectedIndexChanged;
 			// 
 			// hideCursorsCheckBox
 			// 

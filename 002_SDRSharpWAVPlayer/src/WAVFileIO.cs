@@ -165,6 +165,7 @@ namespace SDRSharp.WAVPlayer
                 if (_fftResolution != value)
                 {
                     _fftResolution = value;
+                    NeedUpdateImage = true;
                 }
             }
         }
@@ -562,7 +563,7 @@ namespace SDRSharp.WAVPlayer
             _fileImageBufferPtr = (Single*)_fileImageBuffer;
 
             CalculateImage(imageFFTSize, LoopStartPosition, LoopEndPosition);
-            _waterfallPanel.UpdateImage(_fileImageBufferPtr, ImageSizeInLine, FFTResolution);
+            _waterfallPanel.UpdateImage(_fileImageBufferPtr, ImageSizeInLine, imageFFTSize);
             _fileImageBuffer.Dispose();
             _fileImageBuffer = null;
             _fileImageBufferPtr = null;

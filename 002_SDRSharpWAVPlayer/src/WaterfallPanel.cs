@@ -69,6 +69,7 @@ namespace SDRSharp.WAVPlayer
 			this.waterfall.UseSnap = false;
 			this.waterfall.StepSize = 12500;
 			this.waterfall.CenterFrequencyChanged += waterfall_CenterFrequencyChanged;
+			this.waterfall.FrequencyChanged += waterfall_FrequencyChanged;
 			this.waterfall.CustomPaint += this.WaterfallCustomPaint;
 			this.waterfall.MouseMove += this.MouseMoveOnWaterfall;
 			this.waterfall.MouseEnter += MouseEnterOnWaterfall;
