@@ -12,16 +12,32 @@ using Xunit;
 
 namespace Tests
 {
-    public class AstroSpyTests : IDisposable
+    public class AstroSpyTests
     {
         private const int Rate = 2000000;
 
         // A tone at Rate/8 lands on the upper-half bin 16384 - 4096 of the 32768-point FFT.
         private const int ToneBin = 12288;
 
-        private readonly MainForm _form;
+        private MainForm _form;
 
-        public AstroSpyTests()
+        private void WithForm(Action test)
+        {
+            Ui.Run(() =>
+            {
+                Open();
+                try
+                {
+                    test();
+                }
+                finally
+                {
+                    Close();
+                }
+            });
+        }
+
+        private void Open()
         {
             var noise = new Random(7);
             Environment.SetEnvironmentVariable("RECEIVER_WAV", Ui.WriteWav("receiver.wav", Rate, 1, 16, false,
@@ -32,7 +48,7 @@ namespace Tests
             _form.Show();
         }
 
-        public void Dispose()
+        private void Close()
         {
             if (!_form.IsDisposed)
             {
@@ -65,7 +81,7 @@ namespace Tests
         }
 
         [Fact]
-        public void PlayShowsTheSpectrumOfTheFileWithTheCentreNotched_AndStopReleasesTheReceiver()
+        public void PlayShowsTheSpectrumOfTheFileWithTheCentreNotched_AndStopReleasesTheReceiver() => WithForm(() =>
         {
             Click("playStopButton");
             NextLine();
@@ -78,10 +94,10 @@ namespace Tests
             Assert.All(Enumerable.Range(8186, 10), i => Assert.Equal(power[8181], power[i]));
             var status = Get<SpectrumAnalyzer>("spectrumAnalyzer").StatusText;
             Assert.Equal(power.Skip(1638).Take(13107).Average(), Dbfs(status), 2);
-        }
+        });
 
         [Fact]
-        public void PlayWithoutAReceiverShowsTheErrorAndStaysStopped()
+        public void PlayWithoutAReceiverShowsTheErrorAndStaysStopped() => WithForm(() =>
         {
             Environment.SetEnvironmentVariable("RECEIVER_WAV", null);
             string caption = null;
@@ -89,10 +105,10 @@ namespace Tests
             Click("playStopButton");
             Assert.Equal("Error", caption);
             Assert.Null(Get<AirspyDevice>("_device"));
-        }
+        });
 
         [Fact]
-        public void RfGainChangesTheReceiversGainWhileRunning()
+        public void RfGainChangesTheReceiversGainWhileRunning() => WithForm(() =>
         {
             Click("playStopButton");
             NextLine();
@@ -101,10 +117,10 @@ namespace Tests
             Assert.Equal("15", Get<RadLabel>("rfGainLabel").Text);
             NextLine();
             Assert.InRange(Dbfs(NextLine()) - before, 9.5, 10.5);
-        }
+        });
 
         [Fact]
-        public void MinAndMaxYSnapToTensKeepTenApartAndRescaleThePlot()
+        public void MinAndMaxYSnapToTensKeepTenApartAndRescaleThePlot() => WithForm(() =>
         {
             var analyzer = Get<SpectrumAnalyzer>("spectrumAnalyzer");
             var min = Get<RadSpinEditor>("minYNumericUpDown");
@@ -117,17 +133,17 @@ namespace Tests
             Assert.Equal(-30, max.Minimum);
             Assert.Equal(-20, analyzer.DisplayOffset);
             Assert.Equal(20, analyzer.DisplayRange);
-        }
+        });
 
         [Fact]
-        public void StyleSetsTheAnalyzersStyle()
+        public void StyleSetsTheAnalyzersStyle() => WithForm(() =>
         {
             Get<RadDropDownList>("displayStyleComboBox").SelectedIndex = 3;
             Assert.Equal(SpectrumStyle.OldSchool, Get<SpectrumAnalyzer>("spectrumAnalyzer").SpectrumStyle);
-        }
+        });
 
         [Fact]
-        public void IntegrationTimeZeroShowsEachLineAndAnotherValueAverages()
+        public void IntegrationTimeZeroShowsEachLineAndAnotherValueAverages() => WithForm(() =>
         {
             Click("playStopButton");
             NextLine();
@@ -141,10 +157,10 @@ namespace Tests
             Click("playStopButton");
             Assert.InRange(Get<int>("_lineCount"), 2, 500);
             Assert.NotEqual(Ui.Floats(_form, "_partialPowerBuffer", 16384), Power);
-        }
+        });
 
         [Fact]
-        public void CsvRowsRunFromTheLowerEdgeUpAndTheScreenshotIsAPng()
+        public void CsvRowsRunFromTheLowerEdgeUpAndTheScreenshotIsAPng() => WithForm(() =>
         {
             Click("playStopButton");
             NextLine();
@@ -166,10 +182,10 @@ namespace Tests
             {
                 Assert.Equal(Get<SpectrumAnalyzer>("spectrumAnalyzer").Size, image.Size);
             }
-        }
+        });
 
         [Fact]
-        public void ClosingSavesTheSettingsAndTheNextStartReadsThemBack()
+        public void ClosingSavesTheSettingsAndTheNextStartReadsThemBack() => WithForm(() =>
         {
             Get<RadSpinEditor>("integTimeNumericUpDown").Value = 7;
             Get<RadSpinEditor>("minYNumericUpDown").Value = -60;
@@ -190,6 +206,6 @@ namespace Tests
                 Assert.Equal(new Rectangle(30, 40, 1000, 810), next.Bounds);
                 next.Close();
             }
-        }
+        });
     }
 }

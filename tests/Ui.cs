@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -14,6 +17,47 @@ namespace Tests
     /// <summary>Drives Windows Forms from a test: the message loop, private members and dialogs.</summary>
     internal static class Ui
     {
+        private static readonly BlockingCollection<Action> Work = new BlockingCollection<Action>();
+
+        static Ui()
+        {
+            var thread = new Thread(() =>
+            {
+                foreach (var action in Work.GetConsumingEnumerable())
+                {
+                    action();
+                }
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+        }
+
+        /// <summary>Runs a test on the one thread that owns every window, as a program's main thread does.</summary>
+        public static void Run(Action test)
+        {
+            Exception error = null;
+            using (var done = new ManualResetEventSlim())
+            {
+                Work.Add(() =>
+                {
+                    try
+                    {
+                        test();
+                    }
+                    catch (Exception e)
+                    {
+                        error = e;
+                    }
+                    done.Set();
+                });
+                done.Wait();
+            }
+            if (error != null)
+            {
+                ExceptionDispatchInfo.Capture(error).Throw();
+            }
+        }
+
         public static void Pump(Func<bool> until, int milliseconds = 15000)
         {
             var clock = Stopwatch.StartNew();
@@ -21,7 +65,7 @@ namespace Tests
             {
                 Assert.True(clock.ElapsedMilliseconds < milliseconds, "timed out");
                 Application.DoEvents();
-                System.Threading.Thread.Sleep(5);
+                Thread.Sleep(5);
             }
         }
 
@@ -40,7 +84,7 @@ namespace Tests
         public static void AnswerNextDialog(string path, Action<Form> seen = null)
         {
             var before = Application.OpenForms.Cast<Form>().ToArray();
-            var timer = new Timer { Interval = 100 };
+            var timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += (s, e) =>
             {
                 var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => !before.Contains(f));

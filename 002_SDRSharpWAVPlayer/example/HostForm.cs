@@ -16,6 +16,7 @@ namespace SDRSharp.WAVPlayer.Example
         private readonly Stopwatch _clock = new Stopwatch();
         private long _frequency;
         private long _received;
+        private Thread _streamThread;
 
         public HostForm()
         {
@@ -70,6 +71,9 @@ namespace SDRSharp.WAVPlayer.Example
         public void StopRadio()
         {
             ((IFrontendController)_frontEnd).Stop();
+            // Like the host, StopRadio returns once the stream has ended: the plug-in replaces or
+            // closes its file right after.
+            _streamThread?.Join();
             IsPlaying = false;
         }
 
@@ -82,6 +86,7 @@ namespace SDRSharp.WAVPlayer.Example
 
         private unsafe void SamplesAvailable(object sender, Complex* buffer, int length)
         {
+            _streamThread = Thread.CurrentThread;
             var power = 0.0;
             for (var i = 0; i < length; i++)
             {
