@@ -109,14 +109,21 @@ namespace SDRSharp.PanView
             var line = _line;
             if (line.Length > 1 && DisplayRange > 0)
             {
-                var points = new PointF[line.Length + 2];
-                for (var i = 0; i < line.Length; i++)
+                var width = Math.Max(2, Width);
+                var points = new PointF[width + 2];
+                for (var x = 0; x < width; x++)
                 {
-                    var y = (DisplayOffset - line[i]) / DisplayRange * Height;
-                    points[i] = new PointF(i * (Width - 1f) / (line.Length - 1), Math.Max(0, Math.Min(Height, y)));
+                    // Each pixel column shows the strongest of the bins that fall in it.
+                    var level = float.MinValue;
+                    for (var i = x * line.Length / width; i < Math.Max(x * line.Length / width + 1, (x + 1) * line.Length / width); i++)
+                    {
+                        level = Math.Max(level, line[i]);
+                    }
+                    var y = (DisplayOffset - level) / DisplayRange * Height;
+                    points[x] = new PointF(x, Math.Max(0, Math.Min(Height, y)));
                 }
-                points[line.Length] = new PointF(Width - 1, Height);
-                points[line.Length + 1] = new PointF(0, Height);
+                points[width] = new PointF(width - 1, Height);
+                points[width + 1] = new PointF(0, Height);
                 if (SpectrumStyle != SpectrumStyle.SimpleCurve)
                 {
                     e.Graphics.FillPolygon(Brushes.DarkSlateBlue, points);

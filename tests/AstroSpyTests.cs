@@ -21,21 +21,7 @@ namespace Tests
 
         private MainForm _form;
 
-        private void WithForm(Action test)
-        {
-            Ui.Run(() =>
-            {
-                Open();
-                try
-                {
-                    test();
-                }
-                finally
-                {
-                    Close();
-                }
-            });
-        }
+        private void WithForm(Action test) => Ui.Run(Open, test, Close);
 
         private void Open()
         {

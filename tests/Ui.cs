@@ -32,8 +32,8 @@ namespace Tests
             thread.Start();
         }
 
-        /// <summary>Runs a test on the one thread that owns every window, as a program's main thread does.</summary>
-        public static void Run(Action test)
+        /// <summary>Runs a test between its window's opening and closing, on the one thread that owns every window.</summary>
+        public static void Run(Action open, Action test, Action close)
         {
             Exception error = null;
             using (var done = new ManualResetEventSlim())
@@ -42,7 +42,15 @@ namespace Tests
                 {
                     try
                     {
-                        test();
+                        open();
+                        try
+                        {
+                            test();
+                        }
+                        finally
+                        {
+                            close();
+                        }
                     }
                     catch (Exception e)
                     {

@@ -17,21 +17,7 @@ namespace Tests
         private string _path;
         private HostForm _host;
 
-        private void WithHost(Action test)
-        {
-            Ui.Run(() =>
-            {
-                Open();
-                try
-                {
-                    test();
-                }
-                finally
-                {
-                    Close();
-                }
-            });
-        }
+        private void WithHost(Action test) => Ui.Run(Open, test, Close);
 
         private void Open()
         {
