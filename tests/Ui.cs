@@ -88,7 +88,7 @@ namespace Tests
             return Enumerable.Range(0, length).Select(i => pointer[i]).ToArray();
         }
 
-        /// <summary>Answers the next modal dialog that opens: a file dialog gets the path and Save, a message box is closed.</summary>
+        /// <summary>Answers the next modal dialog that opens: a save dialog gets the path and Save, a message box is closed.</summary>
         public static void AnswerNextDialog(string path, Action<Form> seen = null)
         {
             var before = Application.OpenForms.Cast<Form>().ToArray();
@@ -110,7 +110,7 @@ namespace Tests
                     return;
                 }
                 name.Text = path;
-                controls.OfType<Button>().First(b => b.Text.Contains("Save") || b.Text.Contains("Open")).PerformClick();
+                controls.OfType<Button>().First(b => b.Text.Contains("Save")).PerformClick();
             };
             timer.Start();
         }
