@@ -49,12 +49,12 @@ namespace SDRSharp.FrontEnds.Airspy
                         var id = Encoding.ASCII.GetString(reader.ReadBytes(4));
                         var size = reader.ReadInt32();
                         var body = reader.ReadBytes(size + (size & 1));
-                        if (id == "fmt " && (BitConverter.ToInt16(body, 0) != 1 || BitConverter.ToInt16(body, 2) != 1 || BitConverter.ToInt16(body, 14) != 16))
-                        {
-                            throw new InvalidDataException("not 16-bit mono PCM");
-                        }
                         if (id == "fmt ")
                         {
+                            if (BitConverter.ToInt16(body, 0) != 1 || BitConverter.ToInt16(body, 2) != 1 || BitConverter.ToInt16(body, 14) != 16)
+                            {
+                                throw new InvalidDataException("not 16-bit mono PCM");
+                            }
                             SampleRate = BitConverter.ToUInt32(body, 4);
                         }
                         else if (id == "data")
