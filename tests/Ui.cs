@@ -88,14 +88,14 @@ namespace Tests
             return Enumerable.Range(0, length).Select(i => pointer[i]).ToArray();
         }
 
-        /// <summary>Answers the next modal dialog that opens: a save dialog gets the path and Save, a message box is closed.</summary>
-        public static void AnswerNextDialog(string path, Action<Form> seen = null)
+        /// <summary>Answers the next modal dialog that opens: a save dialog gets the path and Save, a message box is closed. Disposing stops waiting.</summary>
+        public static IDisposable AnswerNextDialog(string path, Action<Form> seen = null)
         {
             var before = Application.OpenForms.Cast<Form>().ToArray();
             var timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += (s, e) =>
             {
-                var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => !before.Contains(f));
+                var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => !before.Contains(f) && f.Visible && f.Modal);
                 if (dialog == null)
                 {
                     return;
@@ -113,6 +113,7 @@ namespace Tests
                 controls.OfType<Button>().First(b => b.Text.Contains("Save")).PerformClick();
             };
             timer.Start();
+            return timer;
         }
 
         private static System.Collections.Generic.IEnumerable<Control> All(Control parent)
