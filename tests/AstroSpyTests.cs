@@ -151,14 +151,21 @@ namespace Tests
             Click("playStopButton");
             NextLine();
             var csv = Path.Combine(Path.GetTempPath(), "astrospy.csv");
-            File.Delete(csv);
-            Ui.AnswerNextDialog(csv);
-            Click("saveCSVButton");
-            var rows = File.ReadAllLines(csv).Select(l => l.Split(',').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray()).ToArray();
+            double[][] SaveCsv()
+            {
+                File.Delete(csv);
+                Ui.AnswerNextDialog(csv);
+                Click("saveCSVButton");
+                return File.ReadAllLines(csv).Select(l => l.Split(',').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray()).ToArray();
+            }
+            var rows = SaveCsv();
             Assert.Equal(13107, rows.Length);
             Assert.Equal(1419600000, rows[0][0]);
             Assert.Equal(800000.0 / 13107, rows[1][0] - rows[0][0], 3);
             Assert.Equal(ToneBin - 1638, Array.FindIndex(rows, r => r[1] == rows.Max(m => m[1])));
+            // After Stop the receiver is released, and the last spectrum still saves on the same band.
+            Click("playStopButton");
+            Assert.Equal(rows.Select(r => r[0]), SaveCsv().Select(r => r[0]));
 
             var png = Path.Combine(Path.GetTempPath(), "astrospy.png");
             File.Delete(png);

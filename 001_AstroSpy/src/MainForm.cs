@@ -680,14 +680,15 @@ namespace AstroSpy
                 using (var writer = new StreamWriter(saveFileDialog.FileName))
                 {
                     // Uses the same trimming as the live spectrum, so the CSV rows line up with
-                    // the displayed bins. Reads _device, so a device must have been started.
+                    // the displayed bins. The band is the analyzer's, which keeps the last run's
+                    // centre and width after Stop releases the device.
                     var power = _power + (int)(SpectrumSize * 0.5 * (1.0 - _usableBandwidthRatio));
                     var spectrumSize = (int)(SpectrumSize * _usableBandwidthRatio);
-                    var usableBandwidth = _device.SampleRate * 0.5 * _usableBandwidthRatio;
+                    var usableBandwidth = (double)spectrumAnalyzer.SpectrumWidth;
                     // Hz per bin. The first row sits at the lower edge of the usable band, and
                     // each following row steps up by this spacing.
                     var columnSpacing = usableBandwidth / spectrumSize;
-                    var columnX = _device.Frequency - (usableBandwidth * 0.5);
+                    var columnX = spectrumAnalyzer.CenterFrequency - (usableBandwidth * 0.5);
                     for (var i = 0; i < spectrumSize; i++)
                     {
                         var line = string.Format(
