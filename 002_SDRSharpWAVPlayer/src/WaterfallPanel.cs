@@ -136,7 +136,7 @@ namespace SDRSharp.WAVPlayer
 								// 12500, 1006000 becomes 1000000.
 								f = (long)Math.Round(f / (double)this._owner.StepSize) * this._owner.StepSize;
 							}
-							this._owner.Command = "SetFreq";
+							this._owner.SetControlFrequency(f);
 						}
 					}
 					else
