@@ -482,7 +482,7 @@ namespace SDRSharp.WAVPlayer
 
                 Match regHHmmss = Regex.Match(tmpStr, @"([0-2][0-9])-[0-5][0-9]-[0-9][0-9]", RegexOptions.IgnoreCase);
                 Match regHHMMSSz = Regex.Match(tmpStr, @"([0-2][0-9])[0-5][0-9][0-9][0-9]z", RegexOptions.IgnoreCase);
-                Match regHHMMSS_mS = Regex.Match(tmpStr, @"([0-2][0-9])[0-5][0-9][0-9][0-9].[0-9][0-9][0-9]", RegexOptions.IgnoreCase);
+                Match regHHMMSS_mS = Regex.Match(tmpStr, @"([0-2][0-9])[0-5][0-9][0-9][0-9]\.[0-9][0-9][0-9]", RegexOptions.IgnoreCase);
 
                 if (regHHmmss.Success)
                 {
