@@ -94,6 +94,13 @@ namespace Tests
             }
             // The rearranged FFT puts the centre at 256; Rate/8 is 64 bins above it.
             Assert.Equal(256 + 64, peak);
+
+            // A change made during a build leaves that build's rows at the width they were made with.
+            Player.FFTResolution = 4096;
+            Ui.Pump(() => Player.ImageCalculate);
+            Player.FFTResolution = 1024;
+            Ui.Pump(() => !Player.ImageCalculate);
+            Assert.Equal(4096, Ui.Field<int>(Panel, "_fftSize"));
         });
 
         private int Received()
@@ -148,6 +155,14 @@ namespace Tests
             Click(MouseButtons.Left, 150, 20);
             Assert.Equal(Waterfall.PointToFrequency(150), _host.Frequency);
             Assert.NotEqual(100500000, _host.Frequency);
+
+            // With the cursors hidden the waterfall itself does not tune: the click does, snapped to the host's step.
+            _host.SnapToGrid = true;
+            _host.StepSize = 12500;
+            Player.HideFrequencyCursors = true;
+            Ui.Pump(() => !Waterfall.EnableHotTracking && Player.SnapToGrid && Player.StepSize == 12500);
+            Click(MouseButtons.Left, 250, 20);
+            Assert.Equal((long)Math.Round(Waterfall.PointToFrequency(250) / 12500.0) * 12500, _host.Frequency);
         });
 
         [Fact]
@@ -177,13 +192,17 @@ namespace Tests
         {
             var dialog = Ui.Field<OpenFileDialog>(Player, "_openFileDialog");
             var process = typeof(WAVFileIO).GetMethod("ProcessFile", BindingFlags.Instance | BindingFlags.NonPublic);
-            foreach (var name in new[] { "a_7,040kHz_12-30-45.wav", "b_145800000Hz_083015.250.wav", "hz_c.wav" })
+            // A ten-digit run with no dot is no time: the file still opens.
+            foreach (var name in new[] { "a_7,040kHz_12-30-45.wav", "b_145800000Hz_083015.250.wav", "d_1700000000.wav", "hz_c.wav" })
             {
                 dialog.FileName = Path.Combine(Path.GetDirectoryName(_path), name);
                 File.Copy(_path, dialog.FileName, true);
-                process.Invoke(Player, null);
+                using (Ui.AnswerNextDialog(null))
+                {
+                    process.Invoke(Player, null);
+                }
                 var expected = name[0] == 'a' ? (7040L, new TimeSpan(12, 30, 45)) : name[0] == 'b' ? (145800000L, new TimeSpan(8, 30, 15)) : (0L, TimeSpan.Zero);
-                Assert.Equal(expected, (_host.Frequency, Player.StartFileTime.TimeOfDay));
+                Assert.Equal((name, expected), (Player.FileName, (_host.Frequency, Player.StartFileTime.TimeOfDay)));
             }
             Assert.Equal(0, Player.StartFileTime.Ticks);
         });
