@@ -216,7 +216,7 @@ namespace SDRSharp.WAVPlayer
             _waterfallPanel = new WaterfallPanel(this);
 
             _openFileDialog = new OpenFileDialog();
-            _openFileDialog.Filter = "IQ files|*.wav; *.raw; *.rf64 *.ddc|All files|*.*";
+            _openFileDialog.Filter = "IQ files|*.wav; *.raw; *.rf64; *.ddc|All files|*.*";
 
             _settingsPanel = new PlayerSettings(this);
             _settingsPanel.Visible = false;
@@ -293,9 +293,12 @@ namespace SDRSharp.WAVPlayer
                 _frontendIsRegister = true;
             }
 
-            // Reopens the last used file when the plug-in is opened.
+            // Reopens the last used file when the plug-in is opened, if one was saved.
             _openFileDialog.FileName = Utils.GetStringSetting("FilePlayerLastFileName", "");
-            ProcessFile();
+            if (_openFileDialog.FileName != "")
+            {
+                ProcessFile();
+            }
 
             // timer start in open only !
             _watchDogTimer.Enabled = true;
@@ -303,11 +306,11 @@ namespace SDRSharp.WAVPlayer
 
         unsafe public void Close()
         {
-            // Busy-waits until the background image job finishes, because that job uses _file and
-            // the image buffer that are disposed below.
+            // Waits until the background image job finishes, because that job uses _file and the
+            // image buffer that are disposed below.
             while (ImageCalculate)
             {
-                //wait
+                Thread.Sleep(10);
             }
             _waterfallPanel.ClearImage();
 
@@ -556,18 +559,24 @@ namespace SDRSharp.WAVPlayer
             int imageFFTSize = _fftResolution;
 
             ImageCalculate = true;
+            try
+            {
+                // The image is ImageSizeInLine rows of FFT bins. It is allocated per run and freed
+                // at the end, so Close only frees it if a run was interrupted.
+                _fileImageBuffer = UnsafeBuffer.Create(imageFFTSize * ImageSizeInLine, sizeof(Single));
+                _fileImageBufferPtr = (Single*)_fileImageBuffer;
 
-            // The image is ImageSizeInLine rows of FFT bins. It is allocated per run and freed at
-            // the end, so Close only frees it if a run was interrupted.
-            _fileImageBuffer = UnsafeBuffer.Create(imageFFTSize * ImageSizeInLine, sizeof(Single));
-            _fileImageBufferPtr = (Single*)_fileImageBuffer;
-
-            CalculateImage(imageFFTSize, LoopStartPosition, LoopEndPosition);
-            _waterfallPanel.UpdateImage(_fileImageBufferPtr, ImageSizeInLine, imageFFTSize);
-            _fileImageBuffer.Dispose();
-            _fileImageBuffer = null;
-            _fileImageBufferPtr = null;
-            ImageCalculate = false;
+                CalculateImage(imageFFTSize, LoopStartPosition, LoopEndPosition);
+                _waterfallPanel.UpdateImage(_fileImageBufferPtr, ImageSizeInLine, imageFFTSize);
+                _fileImageBuffer.Dispose();
+                _fileImageBuffer = null;
+                _fileImageBufferPtr = null;
+            }
+            finally
+            {
+                // Cleared even when the run throws, so Close and SelectFile do not wait forever.
+                ImageCalculate = false;
+            }
         }
 
         unsafe private void CalculateImage(int imageFFTSize, long startPosition, long endPosition)
