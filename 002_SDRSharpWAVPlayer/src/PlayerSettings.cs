@@ -65,9 +65,10 @@ namespace SDRSharp.WAVPlayer
 
 		private void PlayerSettings_FormClosing(object sender, FormClosingEventArgs e)
 		{
-			// Cancel the close and only hide, so this instance keeps its controls and is shown
-			// again later. Hiding also stops the refresh timer.
-			e.Cancel = true;
+			// Cancel a user's close and only hide, so this instance keeps its controls and is shown
+			// again later; an application exit or shutdown is let through. Hiding also stops the
+			// refresh timer.
+			e.Cancel = e.CloseReason == CloseReason.UserClosing;
 			Hide();
 		}
 
