@@ -30,8 +30,8 @@ namespace SDRSharp.WAVPlayer
 			// Handlers are already wired, so each assignment here raises its change event and
 			// writes the same value back to the owner.
 			loopCheckBox.Checked = _owner.LoopEnable;
-			// Owner positions 2 and 3 map to list indices 0 (Left) and 1 (Right). Line 73 applies
-			// the inverse.
+			// Owner positions 2 and 3 map to list indices 0 (Left) and 1 (Right).
+			// pluginPositionComboBox_SelectedIndexChanged applies the inverse.
 			pluginPositionComboBox.SelectedIndex = _owner.WaterfallPosition - 2;
 			showFrequencyCheckBox.Checked = _owner.FrequencyControlEnabled;
             hideCursorsCheckBox.Checked = _owner.HideFrequencyCursors;
@@ -92,7 +92,7 @@ namespace SDRSharp.WAVPlayer
 			_owner.FrequencyControlEnabled = showFrequencyCheckBox.Checked;
 		}
 
-		private void changeFrequencyEnableCheckBox_CheckedChanged(object sender, EventArgs e)
+		private void realTimeCheckBox_CheckedChanged(object sender, EventArgs e)
 		{
 			_owner.RealTime = realTimeCheckBox.Checked;
 		}
@@ -185,7 +185,7 @@ namespace SDRSharp.WAVPlayer
 			realTimeCheckBox.TabIndex = 6;
 			realTimeCheckBox.Text = "Show real time";
 			realTimeCheckBox.UseVisualStyleBackColor = true;
-			realTimeCheckBox.CheckedChanged += changeFrequencyEnableCheckBox_CheckedChanged;
+			realTimeCheckBox.CheckedChanged += realTimeCheckBox_CheckedChanged;
 			// 
 			// label2
 			// 
