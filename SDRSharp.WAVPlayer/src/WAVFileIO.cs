@@ -222,7 +222,7 @@ namespace SDRSharp.WAVPlayer
             _settingsPanel.Visible = false;
 
             _imageCalculateProcess = new BackgroundWorker();
-            _imageCalculateProcess.DoWork +=ImageCalculateProcess_Elapsed;
+            _imageCalculateProcess.DoWork += ImageCalculateProcess_DoWork;
 
             _watchDogTimer = new System.Windows.Forms.Timer()
             {
@@ -552,7 +552,7 @@ namespace SDRSharp.WAVPlayer
             }
         }
 
-        unsafe private void ImageCalculateProcess_Elapsed(object sender, DoWorkEventArgs e)
+        unsafe private void ImageCalculateProcess_DoWork(object sender, DoWorkEventArgs e)
         {
             // The resolution is captured once, so the rows keep one width even if FFTResolution
             // changes during the run.
@@ -585,11 +585,11 @@ namespace SDRSharp.WAVPlayer
             UnsafeBuffer fileBuffer = UnsafeBuffer.Create(imageFFTSize, sizeof(Complex));
             UnsafeBuffer fftImageBuffer = UnsafeBuffer.Create(imageFFTSize, sizeof(Single));
 
-            Complex* readBuffer = (Complex*)(void*)fileBuffer;
+            Complex* readBuffer = (Complex*)fileBuffer;
             Single* fftImageBufferPtr = (Single*)fftImageBuffer;
 
             // Compute Intrinsic Gain
-            float intrinsicGain = (float)(10.0 * Math.Log10((float)imageFFTSize / 2.0));
+            float intrinsicGain = (float)(10.0 * Math.Log10(imageFFTSize / 2.0));
             // Apply intrinsic and fractional scaling
             float scale = 24 - intrinsicGain - 30;
 
@@ -602,7 +602,7 @@ namespace SDRSharp.WAVPlayer
             {
                 for (int i = 0; i < ImageSizeInLine; i++)
                 {
-                    long position = (long)(startPosition + ((float)i * stepSize));
+                    long position = (long)(startPosition + (i * stepSize));
                     // CustomRead takes an explicit position, so building the image does not move
                     // the playback position used by the sample thread.
                     _file.CustomRead(readBuffer, imageFFTSize, position, _swapIQ);
@@ -613,7 +613,7 @@ namespace SDRSharp.WAVPlayer
                     Fourier.SpectrumPower(readBuffer, fftImageBufferPtr, imageFFTSize, scale);
                     Utils.Memcpy(_fileImageBufferPtr + (i * imageFFTSize), fftImageBufferPtr, imageFFTSize * sizeof(Single));
                     // The percentage reaches 99 on the last row, not 100.
-                    CalculatePercent = (int)((float)i / 1500.0f * 100);
+                    CalculatePercent = (int)((float)i / ImageSizeInLine * 100);
                 }
             }
 
