@@ -125,8 +125,8 @@ namespace SDRSharp.WAVPlayer
 					{
 						// This is samples per pixel row over the current loop. For a click it is
 						// multiplied by the row without adding LoopStartPosition.
-						double rate = (double)(this._owner.LoopEndPosition - this._owner.LoopStartPosition) / (double)this.waterfall.Height;
-						this._owner.SeekPosition = (long)(rate * (double)this._mouseY);
+						double rate = (double)(this._owner.LoopEndPosition - this._owner.LoopStartPosition) / this.waterfall.Height;
+						this._owner.SeekPosition = (long)(rate * this._mouseY);
 						if (this._owner.FrequencyControlEnabled && this._showCursor)
 						{
 							long f = this.waterfall.PointToFrequency(this._mouseX);
@@ -170,7 +170,7 @@ namespace SDRSharp.WAVPlayer
 						down = this._mouseDownPosition.Y;
 						up = this._mouseY;
 					}
-					double rate = (double)(this._owner.LoopEndPosition - this._owner.LoopStartPosition) / (double)this.waterfall.Height;
+					double rate = (double)(this._owner.LoopEndPosition - this._owner.LoopStartPosition) / this.waterfall.Height;
 					// LoopEndPosition is set first because both new bounds use the old
 					// LoopStartPosition. If the order were swapped, the end would be offset twice.
 					this._owner.LoopEndPosition = this._owner.LoopStartPosition + (long)(rate * down);
@@ -240,17 +240,17 @@ namespace SDRSharp.WAVPlayer
 
 		private unsafe void ProcessFFT()
 		{
-			// Integer division here gives the whole number of spectrum lines, and l is how many of
-			// them one pixel row covers.
-			float l = (float)(this._spectrumLength / this._fftSize) / (float)this.waterfall.Height;
+			// Integer division here gives the whole number of spectrum lines, and linesPerRow is how
+			// many of them one pixel row covers.
+			float linesPerRow = (float)(this._spectrumLength / this._fftSize) / this.waterfall.Height;
 			for (int i = 0; i < this.waterfall.Height; i++)
 			{
 				// Row i counts up from the bottom of the image, so the newest line of the buffer
 				// is drawn first. The clamps keep s inside the buffer when the image has fewer
 				// lines than the panel has pixels or when rounding runs past either end. Example:
-				// 1000 lines of 512 bins shown on 250 pixels gives l = 4, so row 0 starts at bin
-				// 512000 - 4*512.
-				int s = this._spectrumLength - (int)((i + 1) * l) * this._fftSize;
+				// 1000 lines of 512 bins shown on 250 pixels gives linesPerRow = 4, so row 0 starts
+				// at bin 512000 - 4*512.
+				int s = this._spectrumLength - (int)((i + 1) * linesPerRow) * this._fftSize;
 				if (s < 0)
 					s = 0;
 				if (s > this._spectrumLength - this._fftSize)
@@ -295,7 +295,7 @@ namespace SDRSharp.WAVPlayer
 		public unsafe void ClearWaterfall()
 		{
 			// Create a UnsafeBuffer with size = fftSize
-			UnsafeBuffer buffer = UnsafeBuffer.Create(this._fftSize, 4);
+			UnsafeBuffer buffer = UnsafeBuffer.Create(this._fftSize, sizeof(float));
 			// The buffer is filled with -DisplayRange so each row paints at the bottom of the
 			// colour scale.
 			float* fftStream = (float*)buffer;
@@ -349,7 +349,7 @@ namespace SDRSharp.WAVPlayer
 				this._startTime = st.ToString("HH:mm:ss.f");
 				this._fileTime = st.AddSeconds((this._owner.LoopEndPosition - this._owner.LoopStartPosition) / this._owner.Samplerate).ToString("HH:mm:ss.f");
 				this._currentTime = st.AddSeconds(this._owner.CurrentPosition / this._owner.Samplerate).ToString("HH:mm:ss.f");
-				this._cursorTime = st.AddSeconds((double)(this._owner.LoopEndPosition - this._owner.LoopStartPosition) / (double)(this.waterfall.Height) * this._mouseY / this._owner.Samplerate).ToString("HH:mm:ss.f");
+				this._cursorTime = st.AddSeconds((double)(this._owner.LoopEndPosition - this._owner.LoopStartPosition) / this.waterfall.Height * this._mouseY / this._owner.Samplerate).ToString("HH:mm:ss.f");
 			}
 			else
 			{
@@ -519,10 +519,10 @@ namespace SDRSharp.WAVPlayer
 				// A buffer that is replaced is not disposed here.
 				if (this._spectrumBuffer == null || this._spectrumBuffer.Length != this._spectrumLength)
 				{
-					this._spectrumBuffer = UnsafeBuffer.Create(this._spectrumLength, 4);
+					this._spectrumBuffer = UnsafeBuffer.Create(this._spectrumLength, sizeof(float));
 					this._spectrumPtr = (float*)this._spectrumBuffer;
 				}
-				Utils.Memcpy(this._spectrumPtr, imageBuffer, this._spectrumLength * 4);
+				Utils.Memcpy(this._spectrumPtr, imageBuffer, this._spectrumLength * sizeof(float));
 				this._needConfigure = true;
 			}
 		}
