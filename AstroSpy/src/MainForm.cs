@@ -470,7 +470,7 @@ namespace AstroSpy
             integTimeNumericUpDown.Value = Utils.GetIntSetting("core.integrationTime", 5);
             displayStyleComboBox.SelectedIndex = Utils.GetIntSetting("core.style", 1);
             minYNumericUpDown.Value = Utils.GetIntSetting("core.minY", MinY);
-            maxYNumericUpDown.Value = Utils.GetIntSetting("core.maxY", 0);
+            maxYNumericUpDown.Value = Utils.GetIntSetting("core.maxY", MaxY);
             rfGainTrackBar.Value = Utils.GetIntSetting("core.rfGain", 5);
             rfGainLabel.Text = rfGainTrackBar.Value.ToString();
 
@@ -507,7 +507,7 @@ namespace AstroSpy
             _device.Frequency = (uint)Utils.GetIntSetting("core.centerFrequency", 1420000000);
             _device.UsePacking = Utils.GetBooleanSetting("core.usePacking");
             _device.BiasTeeEnabled = Utils.GetBooleanSetting("core.useBiasTee");
-            spectrumAnalyzer.CenterFrequency = (long)_device.Frequency;
+            spectrumAnalyzer.CenterFrequency = _device.Frequency;
 
             // Displayed width is the kept part of the real band, SampleRate/2 * ratio.
             spectrumAnalyzer.SpectrumWidth = (int)(_device.SampleRate * 0.5 * _usableBandwidthRatio);
@@ -760,7 +760,7 @@ namespace AstroSpy
             {
                 // Copies SpectrumSize floats (4 bytes each) from the notched spectrum into the
                 // running power.
-                Utils.Memcpy(_power, _partialPower, SpectrumSize * 4);
+                Utils.Memcpy(_power, _partialPower, SpectrumSize * sizeof(float));
             }
             else if (_lineCount > MaxInitLines)
             {
@@ -778,7 +778,7 @@ namespace AstroSpy
                 // The first line seeds the average directly, so it does not ramp up from zero.
                 if (_lineCount == 0)
                 {
-                    Utils.Memcpy(_power, _partialPower, SpectrumSize * 4);
+                    Utils.Memcpy(_power, _partialPower, SpectrumSize * sizeof(float));
                 }
                 else
                 {
