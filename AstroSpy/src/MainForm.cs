@@ -660,12 +660,12 @@ namespace AstroSpy
             var saveFileDialog = new SaveFileDialog();
             saveFileDialog.Filter = "PNG files|*.png";
             saveFileDialog.FileName = "astrospy-" + DateTime.Now.ToString("yyyy_MM_dd__HH_mm_ss") + ".png";
-            using (var dragBitmap = new Bitmap(spectrumAnalyzer.Width, spectrumAnalyzer.Height))
+            using (var screenshotBitmap = new Bitmap(spectrumAnalyzer.Width, spectrumAnalyzer.Height))
             {
-                spectrumAnalyzer.DrawToBitmap(dragBitmap, spectrumAnalyzer.ClientRectangle);
+                spectrumAnalyzer.DrawToBitmap(screenshotBitmap, spectrumAnalyzer.ClientRectangle);
                 if (saveFileDialog.ShowDialog() == DialogResult.OK)
                 {
-                    dragBitmap.Save(saveFileDialog.FileName, ImageFormat.Png);
+                    screenshotBitmap.Save(saveFileDialog.FileName, ImageFormat.Png);
                 }
             }
         }
